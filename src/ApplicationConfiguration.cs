@@ -5,6 +5,6 @@ internal static class ApplicationConfiguration
         // Must run before any form is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(defaultValue: false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // The DPI mode (PerMonitorV2) is set in App.config, the .NET Framework form of SetHighDpiMode.
     }
 }

@@ -12,7 +12,7 @@ internal static class InicioAutomatico
     private const string Nome = "Lordania";
 
     /// <summary>O comando completo gravado no registro: o .exe atual com --bandeja.</summary>
-    private static string Comando => $"\"{Environment.ProcessPath}\" --bandeja";
+    private static string Comando => $"\"{System.Windows.Forms.Application.ExecutablePath}\" --bandeja";
 
     /// <summary>Fora do pacote: há valor no registro; dentro, o que o Windows diz.</summary>
     public static Task<bool> Ativo()

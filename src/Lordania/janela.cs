@@ -143,7 +143,9 @@ internal sealed partial class Janela : Form
     {
         // Example: at 144 DPI the factor is 1.5 and 900×600 becomes 1350×900; the cast to int
         // truncates.
-        var fator = DeviceDpi / 96f;
+        // The screen's DPI is read without creating the form's handle, which would start the view early.
+        using var tela = Graphics.FromHwnd(IntPtr.Zero);
+        var fator = tela.DpiX / 96f;
         return new Size((int)(s.Width * fator), (int)(s.Height * fator));
     }
 
@@ -551,6 +553,34 @@ internal sealed partial class Janela : Form
         // actually doing.
         AtualizarItemInicioAutomatico();
     }
+
+    /// <summary>Na primeira vez, liga o início com o Windows e anota isso; nas seguintes, só corrige
+    /// o caminho do .exe se ele mudou de lugar.</summary>
+    private async void ConfigurarInicioAutomatico()
+    {
+        try
+        {
+            if (!config.InicioAutomaticoConfigurado)
+            {
+                await InicioAutomatico.Ativar();
+                config.InicioAutomaticoConfigurado = true;
+                config.Salvar();
+            }
+            else
+                InicioAutomatico.Corrigir();
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException
+                                       or IOException or System.Runtime.InteropServices.COMException)
+        {
+            // O Windows não deixou mexer agora: a janela abre mesmo assim, sem aviso na partida.
+        }
+
+        AtualizarItemInicioAutomatico();
+    }
+
+    /// <summary>A marca do menu segue o que o início automático está de fato fazendo.</summary>
+    private async void AtualizarItemInicioAutomatico() =>
+        itemInicioAutomatico.Checked = await InicioAutomatico.Ativo();
 
     // ----- trabalhador de fundo = segunda chamada --------------------------
 
