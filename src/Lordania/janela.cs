@@ -36,6 +36,7 @@ internal sealed partial class Janela : Form
         "lordania.app.br",
         "pridavan.com.br",
         "pridavan.workers.dev",             // o endereço pela rota do Cloudflare
+        "app.example",                          // o endereço de produção (Opcoes.Producao)
         "localhost", "127.0.0.1",
         "accounts.google.com",                  // o login do Google
         "supabase.co",                          // a base da loja
