@@ -152,8 +152,8 @@ namespace Microsoft.Web.WebView2.Core
                 var origem = System.Uri.TryCreate(Source, UriKind.Absolute, out var atual) ? atual.GetLeftPart(UriPartial.Authority) : "";
                 var lancar = new CoreWebView2LaunchingExternalUriSchemeEventArgs(uri, origem);
                 LaunchingExternalUriScheme?.Invoke(this, lancar);
-                if (!lancar.Cancel)
-                    Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+                try { if (!lancar.Cancel) Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); }
+                catch (System.ComponentModel.Win32Exception) { /* nada no sistema abre esse endereço */ }
                 return;
             }
 
