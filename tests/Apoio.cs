@@ -20,7 +20,7 @@ internal static class Apoio
     public static readonly string ArquivoDeConfiguracao = Path.Combine(Configuracao.Pasta, "configuracao.json");
     private static readonly BlockingCollection<Action> Fila = new();
     private static readonly HttpListener Servidor = new();
-    private static readonly string Programas = Path.Combine(Path.GetTempPath(), $"lordania-{Guid.NewGuid():N}");
+    private static readonly string Programas = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "programas");
     private static readonly string Abertos = Programas + ".abertos";
 
     /// <summary>A raiz da loja de teste; cada página tem o título "Página /caminho", menos /sem-titulo,
