@@ -37,6 +37,7 @@ public class JanelaTestes
         nucleo.Navigate("https://compras.lordania.app.br/carrinho");
         Assert.Equal(new Uri("https://compras.lordania.app.br/carrinho"), Apoio.Campo<Uri>(janela, "destino"));
         Apoio.Esperar(() => janela.Text == "Lordania - sem conexão");
+        Assert.Contains("\"https://compras.lordania.app.br/carrinho\"", Apoio.Campo<string>(Apoio.Web(janela), "html"));
         Assert.False(Janela.EDaLordania(new Uri("https://falsalordania.app.br/")));
     });
 
