@@ -49,6 +49,8 @@ internal static class BarraDeTitulo
         // 0x00F2F7FA.
         var bgr = cor.R | (cor.G << 8) | (cor.B << 16);
         var modoEscuro = escuro ? 1 : 0;
+        // O texto da faixa contrasta com ela: branco no tema escuro, preto no claro.
+        var texto = escuro ? 0x00FFFFFF : 0x00000000;
 
         try
         {
@@ -57,7 +59,7 @@ internal static class BarraDeTitulo
             DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref modoEscuro, 4);
             DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref bgr, 4);
             DwmSetWindowAttribute(hwnd, DWMWA_BORDER_COLOR, ref bgr, 4);
-            DwmSetWindowAttribute(hwnd, DWMWA_TEXT_COLOR, ref bgr, 4);
+            DwmSetWindowAttribute(hwnd, DWMWA_TEXT_COLOR, ref texto, 4);
         }
         catch (Exception)
         {

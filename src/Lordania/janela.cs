@@ -103,7 +103,8 @@ internal sealed partial class Janela : Form
         itemAbrir.Click += (_, _) => Mostrar();
 
         var itemNavegador = new ToolStripMenuItem("Abrir no navegador");
-        itemNavegador.Click += (_, _) => AbrirNoNavegador(web.Source ?? destino);
+        // Na página sem conexão a view está em about:blank: vale a última página da loja.
+        itemNavegador.Click += (_, _) => AbrirNoNavegador(web.Source is { Scheme: "http" or "https" } fonte ? fonte : destino);
 
         var itemSair = new ToolStripMenuItem("Sair");
         itemSair.Click += (_, _) => Sair();
@@ -336,11 +337,12 @@ internal sealed partial class Janela : Form
         // The deferral holds the request open while the auxiliary view is created asynchronously;
         // Complete always runs in finally, even on failure, or the page would wait forever.
         var adiamento = e.GetDeferral();
+        JanelaAuxiliar? auxiliar = null;
         try
         {
             // Hidden in the tray, Bounds no longer reflects the window; RestoreBounds gives the
             // last normal box to place the new window 40 px in from.
-            var auxiliar = new JanelaAuxiliar(Icon, Visible ? Bounds : RestoreBounds, Fundo);
+            auxiliar = new JanelaAuxiliar(Icon, Visible ? Bounds : RestoreBounds, Fundo);
             // Passes this same method along, so a new window asked from an auxiliary window
             // follows the same rules as one from the main window.
             await auxiliar.Preparar(ambienteDoWebView!, AoPedirNovaJanela);
@@ -350,7 +352,9 @@ internal sealed partial class Janela : Form
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)
         {
-            // O pedido passou do prazo ou a view sumiu no meio do caminho: basta liberar o deferral.
+            // O pedido passou do prazo ou a view sumiu no meio do caminho: a janela auxiliar, que
+            // não chegou a aparecer, é descartada, e o deferral é liberado.
+            auxiliar?.Dispose();
         }
         finally { adiamento.Complete(); }
     }
