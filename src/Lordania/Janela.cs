@@ -587,7 +587,7 @@ internal sealed partial class Janela : Form
     private async void AtualizarItemInicioAutomatico() =>
         itemInicioAutomatico.Checked = await InicioAutomatico.Ativo();
 
-    // ----- trabalhador de fundo = segunda chamada --------------------------
+    // ----- segunda chamada -------------------------------------------------
 
     /// <summary>Rodar o Lordania de novo não cria outra janela: a outra instância avisa esta pelo
     /// sinal, e ela aparece com a loja como estava.</summary>
